@@ -98,6 +98,10 @@ namespace ScorpioMediaServer
 					{
 						iPAddress = IPAddress.Parse(ip);
 					}
+					else
+					{
+						iPAddress = IPAddress.Parse(GetLocalIPAddress());
+					}
 
 					if (!string.IsNullOrEmpty(hostport))
 					{
@@ -193,224 +197,233 @@ namespace ScorpioMediaServer
 						BinaryReader br = null;
 
 						int len;
-						while (0 != (len = reader.ReadInt32()))
+						try
 						{
-							SocketAction action = (SocketAction)len;
-							switch (action)
+							while (0 != (len = reader.ReadInt32()))
 							{
-								case SocketAction.Echo:
-									var response = JsonConvert.SerializeObject(new ScorpioStreamingServerInfo() { Version = 3, Platform = "Linux" });
-									write.Write(response, ref writeBytes);
-									write.Flush();
-									break;
-								case SocketAction.FileSeek:
-									var position = reader.ReadUInt64();
-									fs.Position = (long)position;
-									break;
-								case SocketAction.GetFileContentLength:
-									write.Write((ulong)fs.Length);
-									write.Flush();
-									break;
-								case SocketAction.GetContentFromFile:
-									uint byterReadLen = reader.ReadUInt32();
-									br = new BinaryReader(fs);
-
-									uint canReadLen = (uint)Math.Min(fs.Length - fs.Position, byterReadLen);
-
-									if (byterReadLen == canReadLen)
-									{
-										var buffer = br.ReadBytes((int)byterReadLen);
-										write.Write(buffer); //Write directly to the stream from the file
+								SocketAction action = (SocketAction)len;
+								switch (action)
+								{
+									case SocketAction.Echo:
+										var response = JsonConvert.SerializeObject(new ScorpioStreamingServerInfo() { Version = 3, Platform = "Linux" });
+										write.Write(response, ref writeBytes);
 										write.Flush();
-									}
-									else
-									{
-										var buf = br.ReadBytes((int)canReadLen);
-										var buf1 = new byte[byterReadLen];
-										buf.CopyTo(buf1, 0);
-										write.Write(buf1); //Write directly to the stream from the file
+										break;
+									case SocketAction.FileSeek:
+										var position = reader.ReadUInt64();
+										fs.Position = (long)position;
+										break;
+									case SocketAction.GetFileContentLength:
+										write.Write((ulong)fs.Length);
 										write.Flush();
-									}
-									break;
-								case SocketAction.GetContentFromFileMedia:
-									uint byterReadLen1 = reader.ReadUInt32();
-									var position1 = reader.ReadUInt64();
-									fs.Position = (long)position1;
+										break;
+									case SocketAction.GetContentFromFile:
+										uint byterReadLen = reader.ReadUInt32();
+										br = new BinaryReader(fs);
 
-									br = new BinaryReader(fs);
+										uint canReadLen = (uint)Math.Min(fs.Length - fs.Position, byterReadLen);
 
-									uint canReadLen1 = (uint)Math.Min(fs.Length - fs.Position, byterReadLen1);
-									if (byterReadLen1 == canReadLen1)
-									{
-										var buffer1 = br.ReadBytes((int)byterReadLen1);
-										write.Write(buffer1); //Write directly to the stream from the file
-										write.Flush();
-									}
-									else
-									{
-										var buf = br.ReadBytes((int)canReadLen1);
-										var buf1 = new byte[byterReadLen1];
-										buf.CopyTo(buf1, 0);
-										write.Write(buf1); //Write directly to the stream from the file
-										write.Flush();
-									}
-									break;
-								case SocketAction.GetMediaFileList:
-									string originalFileNames = JsonConvert.SerializeObject(Directory.GetFiles(basePath).Select(c => { return new FileInfo(c); }).Select(c =>
-									{
-										return new ScorpioServerFile()
+										if (byterReadLen == canReadLen)
 										{
-											Name = c.Name,
-											FileType = c.Extension,
-											ContentType = "video"
-										};
-									}));
-
-									write.Write(originalFileNames);
-									write.Flush();
-									break;
-								case SocketAction.MediaFileOpen:
-									if (fs != null)
-									{
-										fs.Dispose();
-										fs = null;
-									}
-
-									string json = reader.ReadString(ref strLen);
-									var sf = JsonConvert.DeserializeObject<ScorpioServerFile>(json);
-
-									if (sf.FullName != null)
-									{
-										if (!IsUnderBasePath(sf.FullName))
-										{
-											throw new UnauthorizedAccessException(sf.FullName);
+											var buffer = br.ReadBytes((int)byterReadLen);
+											write.Write(buffer); //Write directly to the stream from the file
+											write.Flush();
 										}
-										fs = new FileInfo(sf.FullName).OpenRead();
-									}
-									else if (!string.IsNullOrEmpty(sf.Folder))
-									{
-										fs = Directory.GetDirectories(basePath).Select(c => { return new DirectoryInfo(c); }).Where(c => c.Name == sf.Folder).First()
-											.GetFiles().Where(c => c.Name == sf.Name).First().OpenRead();
-									}
-									else
-									{
-										fs = Directory.GetFiles(basePath).Select(c => { return new FileInfo(c); }).Where(c => c.Name == sf.Name)
-											.First().OpenRead();
-									}
-
-									break;
-								case SocketAction.OpenSubtitleFile:
-									string json1 = reader.ReadString(ref strLen);
-									var sf1 = JsonConvert.DeserializeObject<ScorpioServerFile>(json1);
-
-									IEnumerable<FileInfo> fis;
-
-									if (sf1.FullName != null)
-									{
-										if (!IsUnderBasePath(sf1.FullName))
+										else
 										{
-											throw new UnauthorizedAccessException(sf1.FullName);
+											var buf = br.ReadBytes((int)canReadLen);
+											var buf1 = new byte[byterReadLen];
+											buf.CopyTo(buf1, 0);
+											write.Write(buf1); //Write directly to the stream from the file
+											write.Flush();
 										}
-										fis = new FileInfo(sf1.FullName).Directory.GetFiles()
-													.Where(c => c.Name.Contains(sf1.Name.Replace(sf1.FileType, string.Empty)))
-												  .Where(c => c.Extension.IsSubtitleType());
-									}
-									else if (!string.IsNullOrEmpty(sf1.Folder))
-									{
-										fis = Directory.GetDirectories(basePath)
-										.Select(c => { return new DirectoryInfo(c); })
-										.Where(c => c.Name == sf1.Folder).First()
-										.GetFiles()
-													  .Where(c => c.Name.Contains(sf1.Name.Replace(sf1.FileType, string.Empty)))
-													  .Where(c => c.Extension.IsSubtitleType());
-									}
-									else
-									{
-										fis = Directory.GetFiles(basePath)
-													   .Select(c => { return new FileInfo(c); })
-													   .Where(c => c.Name.Contains(sf1.Name.Replace(sf1.FileType, string.Empty)))
-													   .Where(c => c.Extension.IsSubtitleType());
-									}
+										break;
+									case SocketAction.GetContentFromFileMedia:
+										uint byterReadLen1 = reader.ReadUInt32();
+										var position1 = reader.ReadUInt64();
+										fs.Position = (long)position1;
 
-									var list = new List<SubtitlePackage>();
-									foreach (var item in fis)
-									{
-										var sp = new SubtitlePackage()
+										br = new BinaryReader(fs);
+
+										uint canReadLen1 = (uint)Math.Min(fs.Length - fs.Position, byterReadLen1);
+										if (byterReadLen1 == canReadLen1)
 										{
-											Base64 = Convert.ToBase64String(File.ReadAllBytes(item.FullName)),
-											Name = item.Name
-										};
-										list.Add(sp);
-									}
-
-									var response2 = JsonConvert.SerializeObject(list);
-									write.Write(response2, ref writeBytes);
-									write.Flush();
-									break;
-								case SocketAction.GetVideoFolderList:
-									string folders = JsonConvert.SerializeObject(Directory.GetDirectories(basePath).Select(c => { return new DirectoryInfo(c); }).Select(c => { return new ScorpioServerFolder() { Name = c.Name, FullName = c.FullName, HasSubFolder = c.EnumerateDirectories().Any() }; }));
-
-									write.Write(folders, ref writeBytes);
-									write.Flush();
-									break;
-								case SocketAction.GetVideoSubFolderList:
-									string subFolderPath = reader.ReadString(ref strLen);
-									if (!IsUnderBasePath(subFolderPath))
-									{
-										throw new UnauthorizedAccessException(subFolderPath);
-									}
-									string subFolders = JsonConvert.SerializeObject(
-										Directory.GetDirectories(subFolderPath)
-										.Select(c => { return new DirectoryInfo(c); })
-										.Select(c => { return new ScorpioServerFolder() { Name = c.Name, FullName = c.FullName, HasSubFolder = c.EnumerateDirectories().Any() }; }));
-
-									write.Write(subFolders, ref writeBytes);
-									write.Flush();
-									break;
-								case SocketAction.GetFolderList:
-									string str = reader.ReadString(ref strLen);
-									if (Directory.Exists(str) && IsUnderBasePath(str))
-									{
-										var folderName = new DirectoryInfo(str);
-
-										string files1 = JsonConvert.SerializeObject(Directory.GetFiles(str).Select(c => { return new FileInfo(c); }).Select(c =>
+											var buffer1 = br.ReadBytes((int)byterReadLen1);
+											write.Write(buffer1); //Write directly to the stream from the file
+											write.Flush();
+										}
+										else
+										{
+											var buf = br.ReadBytes((int)canReadLen1);
+											var buf1 = new byte[byterReadLen1];
+											buf.CopyTo(buf1, 0);
+											write.Write(buf1); //Write directly to the stream from the file
+											write.Flush();
+										}
+										break;
+									case SocketAction.GetMediaFileList:
+										string originalFileNames = JsonConvert.SerializeObject(Directory.GetFiles(basePath).Select(c => { return new FileInfo(c); }).Select(c =>
 										{
 											return new ScorpioServerFile()
 											{
 												Name = c.Name,
-												ContentType = c.Extension.GetContentType(),
 												FileType = c.Extension,
-												Folder = folderName.Name,
-												FullName = c.FullName
+												ContentType = "video"
 											};
 										}));
 
-										write.Write(files1, ref writeBytes);
-									}
-									else
-									{
-										var folder = Directory.GetDirectories(basePath).Select(c => { return new DirectoryInfo(c); })
-											 .Where(c => c.Name == str).First();
+										write.Write(originalFileNames);
+										write.Flush();
+										break;
+									case SocketAction.MediaFileOpen:
+										if (fs != null)
+										{
+											fs.Dispose();
+											fs = null;
+										}
 
-										string files1 = JsonConvert.SerializeObject(folder
-											.GetFiles().Select(c =>
+										string json = reader.ReadString(ref strLen);
+										var sf = JsonConvert.DeserializeObject<ScorpioServerFile>(json);
+
+										if (sf.FullName != null)
+										{
+											if (!IsUnderBasePath(sf.FullName))
+											{
+												throw new UnauthorizedAccessException(sf.FullName);
+											}
+											fs = new FileInfo(sf.FullName).OpenRead();
+										}
+										else if (!string.IsNullOrEmpty(sf.Folder))
+										{
+											fs = Directory.GetDirectories(basePath).Select(c => { return new DirectoryInfo(c); }).Where(c => c.Name == sf.Folder).First()
+												.GetFiles().Where(c => c.Name == sf.Name).First().OpenRead();
+										}
+										else
+										{
+											fs = Directory.GetFiles(basePath).Select(c => { return new FileInfo(c); }).Where(c => c.Name == sf.Name)
+												.First().OpenRead();
+										}
+
+										break;
+									case SocketAction.OpenSubtitleFile:
+										string json1 = reader.ReadString(ref strLen);
+										var sf1 = JsonConvert.DeserializeObject<ScorpioServerFile>(json1);
+										string nameWithoutType = string.IsNullOrEmpty(sf1.FileType) ? sf1.Name : sf1.Name.Replace(sf1.FileType, string.Empty);
+
+										IEnumerable<FileInfo> fis;
+
+										if (sf1.FullName != null)
+										{
+											if (!IsUnderBasePath(sf1.FullName))
+											{
+												throw new UnauthorizedAccessException(sf1.FullName);
+											}
+											fis = new FileInfo(sf1.FullName).Directory.GetFiles()
+														.Where(c => c.Name.Contains(nameWithoutType))
+													  .Where(c => c.Extension.IsSubtitleType());
+										}
+										else if (!string.IsNullOrEmpty(sf1.Folder))
+										{
+											fis = Directory.GetDirectories(basePath)
+											.Select(c => { return new DirectoryInfo(c); })
+											.Where(c => c.Name == sf1.Folder).First()
+											.GetFiles()
+														  .Where(c => c.Name.Contains(nameWithoutType))
+														  .Where(c => c.Extension.IsSubtitleType());
+										}
+										else
+										{
+											fis = Directory.GetFiles(basePath)
+														   .Select(c => { return new FileInfo(c); })
+														   .Where(c => c.Name.Contains(nameWithoutType))
+														   .Where(c => c.Extension.IsSubtitleType());
+										}
+
+										var list = new List<SubtitlePackage>();
+										foreach (var item in fis)
+										{
+											var sp = new SubtitlePackage()
+											{
+												Base64 = Convert.ToBase64String(File.ReadAllBytes(item.FullName)),
+												Name = item.Name
+											};
+											list.Add(sp);
+										}
+
+										var response2 = JsonConvert.SerializeObject(list);
+										write.Write(response2, ref writeBytes);
+										write.Flush();
+										break;
+									case SocketAction.GetVideoFolderList:
+										string folders = JsonConvert.SerializeObject(Directory.GetDirectories(basePath).Select(c => { return new DirectoryInfo(c); }).Select(c => { return new ScorpioServerFolder() { Name = c.Name, FullName = c.FullName, HasSubFolder = c.EnumerateDirectories().Any() }; }));
+
+										write.Write(folders, ref writeBytes);
+										write.Flush();
+										break;
+									case SocketAction.GetVideoSubFolderList:
+										string subFolderPath = reader.ReadString(ref strLen);
+										if (!IsUnderBasePath(subFolderPath))
+										{
+											throw new UnauthorizedAccessException(subFolderPath);
+										}
+										string subFolders = JsonConvert.SerializeObject(
+											Directory.GetDirectories(subFolderPath)
+											.Select(c => { return new DirectoryInfo(c); })
+											.Select(c => { return new ScorpioServerFolder() { Name = c.Name, FullName = c.FullName, HasSubFolder = c.EnumerateDirectories().Any() }; }));
+
+										write.Write(subFolders, ref writeBytes);
+										write.Flush();
+										break;
+									case SocketAction.GetFolderList:
+										string str = reader.ReadString(ref strLen);
+										if (Directory.Exists(str) && IsUnderBasePath(str))
+										{
+											var folderName = new DirectoryInfo(str);
+
+											string files1 = JsonConvert.SerializeObject(Directory.GetFiles(str).Select(c => { return new FileInfo(c); }).Select(c =>
 											{
 												return new ScorpioServerFile()
 												{
 													Name = c.Name,
 													ContentType = c.Extension.GetContentType(),
 													FileType = c.Extension,
-													Folder = folder.Name,
+													Folder = folderName.Name,
 													FullName = c.FullName
 												};
 											}));
 
-										write.Write(files1, ref writeBytes);
-									}
-									break;
-								default:
-									break;
+											write.Write(files1, ref writeBytes);
+										}
+										else
+										{
+											var folder = Directory.GetDirectories(basePath).Select(c => { return new DirectoryInfo(c); })
+												 .Where(c => c.Name == str).First();
+
+											string files1 = JsonConvert.SerializeObject(folder
+												.GetFiles().Select(c =>
+												{
+													return new ScorpioServerFile()
+													{
+														Name = c.Name,
+														ContentType = c.Extension.GetContentType(),
+														FileType = c.Extension,
+														Folder = folder.Name,
+														FullName = c.FullName
+													};
+												}));
+
+											write.Write(files1, ref writeBytes);
+										}
+										break;
+									default:
+										break;
+								}
 							}
+						}
+						finally
+						{
+							fs?.Dispose();
+							client.Close();
 						}
 
 						return;

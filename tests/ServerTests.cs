@@ -79,6 +79,7 @@ namespace ScorpioMediaServer.Tests
 
 		string Connect()
 		{
+			server.StandardInput.Close();
 			var output = new StringBuilder();
 			string line;
 			while ((line = server.StandardOutput.ReadLine()) != "waiting for connection...")
@@ -123,6 +124,11 @@ namespace ScorpioMediaServer.Tests
 			return reader.ReadBytes((int)length);
 		}
 
+		void AssertSessionClosed()
+		{
+			Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+		}
+
 		void Open(ScorpioServerFile file)
 		{
 			Send((uint)SocketAction.MediaFileOpen);
@@ -132,9 +138,11 @@ namespace ScorpioMediaServer.Tests
 		[Theory]
 		[InlineData("arguments")]
 		[InlineData("environment")]
+		[InlineData("environment without an address")]
 		[InlineData("prompts")]
 		public void StartsAndAnswersEcho(string way)
 		{
+			string address = "127.0.0.1";
 			if (way == "arguments")
 			{
 				Start(new[] { "127.0.0.1", port, root });
@@ -143,6 +151,11 @@ namespace ScorpioMediaServer.Tests
 			{
 				Start(new string[0], new Dictionary<string, string> { { "SMS_IP", "127.0.0.1" }, { "SMS_PORT", port }, { "SMS_PATH", root } });
 			}
+			else if (way == "environment without an address")
+			{
+				address = "0.0.0.0";
+				Start(new string[0], new Dictionary<string, string> { { "SMS_PORT", port }, { "SMS_PATH", root } });
+			}
 			else
 			{
 				Start(new string[0]);
@@ -150,7 +163,7 @@ namespace ScorpioMediaServer.Tests
 				server.StandardInput.WriteLine(port);
 				server.StandardInput.WriteLine(root);
 			}
-			Assert.Contains("Start listening on port: 127.0.0.1:" + port + " serving: " + root, Connect());
+			Assert.Contains("Start listening on port: " + address + ":" + port + " serving: " + root, Connect());
 
 			Send((uint)SocketAction.Echo);
 			int length = 0;
@@ -189,6 +202,10 @@ namespace ScorpioMediaServer.Tests
 				Assert.Equal(new[] { "ep1.MKV video", "ep1.srt subtitle", "notes.txt other" }, list.Select(c => c.Name + " " + c.ContentType));
 				Assert.All(list, c => Assert.Equal("Shows", c.Folder));
 			}
+
+			Send((uint)SocketAction.GetVideoSubFolderList);
+			writer.Write(Path.GetDirectoryName(root));
+			AssertSessionClosed();
 		}
 
 		[Fact]
@@ -214,6 +231,9 @@ namespace ScorpioMediaServer.Tests
 			Send(4);
 			writer.Write(50UL);
 			Assert.Equal(movie.Skip(50).Take(4), reader.ReadBytes(4));
+
+			Send(0);
+			AssertSessionClosed();
 		}
 
 		[Fact]
