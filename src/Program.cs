@@ -196,12 +196,12 @@ namespace ScorpioMediaServer
 						FileStream fs = null;
 						BinaryReader br = null;
 
-						int len;
+						int actionCode;
 						try
 						{
-							while (0 != (len = reader.ReadInt32()))
+							while (0 != (actionCode = reader.ReadInt32()))
 							{
-								SocketAction action = (SocketAction)len;
+								SocketAction action = (SocketAction)actionCode;
 								switch (action)
 								{
 									case SocketAction.Echo:
@@ -218,44 +218,44 @@ namespace ScorpioMediaServer
 										write.Flush();
 										break;
 									case SocketAction.GetContentFromFile:
-										uint byterReadLen = reader.ReadUInt32();
+										uint byteReadLen = reader.ReadUInt32();
 										br = new BinaryReader(fs);
 
-										uint canReadLen = (uint)Math.Min(fs.Length - fs.Position, byterReadLen);
+										uint canReadLen = (uint)Math.Min(fs.Length - fs.Position, byteReadLen);
 
-										if (byterReadLen == canReadLen)
+										if (byteReadLen == canReadLen)
 										{
-											var buffer = br.ReadBytes((int)byterReadLen);
+											var buffer = br.ReadBytes((int)byteReadLen);
 											write.Write(buffer); //Write directly to the stream from the file
 											write.Flush();
 										}
 										else
 										{
 											var buf = br.ReadBytes((int)canReadLen);
-											var buf1 = new byte[byterReadLen];
+											var buf1 = new byte[byteReadLen];
 											buf.CopyTo(buf1, 0);
 											write.Write(buf1); //Write directly to the stream from the file
 											write.Flush();
 										}
 										break;
 									case SocketAction.GetContentFromFileMedia:
-										uint byterReadLen1 = reader.ReadUInt32();
+										uint byteReadLen1 = reader.ReadUInt32();
 										var position1 = reader.ReadUInt64();
 										fs.Position = (long)position1;
 
 										br = new BinaryReader(fs);
 
-										uint canReadLen1 = (uint)Math.Min(fs.Length - fs.Position, byterReadLen1);
-										if (byterReadLen1 == canReadLen1)
+										uint canReadLen1 = (uint)Math.Min(fs.Length - fs.Position, byteReadLen1);
+										if (byteReadLen1 == canReadLen1)
 										{
-											var buffer1 = br.ReadBytes((int)byterReadLen1);
+											var buffer1 = br.ReadBytes((int)byteReadLen1);
 											write.Write(buffer1); //Write directly to the stream from the file
 											write.Flush();
 										}
 										else
 										{
 											var buf = br.ReadBytes((int)canReadLen1);
-											var buf1 = new byte[byterReadLen1];
+											var buf1 = new byte[byteReadLen1];
 											buf.CopyTo(buf1, 0);
 											write.Write(buf1); //Write directly to the stream from the file
 											write.Flush();
@@ -375,19 +375,19 @@ namespace ScorpioMediaServer
 										write.Flush();
 										break;
 									case SocketAction.GetFolderList:
-										string str = reader.ReadString(ref strLen);
-										if (Directory.Exists(str) && IsUnderBasePath(str))
+										string folderNameOrPath = reader.ReadString(ref strLen);
+										if (Directory.Exists(folderNameOrPath) && IsUnderBasePath(folderNameOrPath))
 										{
-											var folderName = new DirectoryInfo(str);
+											var folder = new DirectoryInfo(folderNameOrPath);
 
-											string files1 = JsonConvert.SerializeObject(Directory.GetFiles(str).Select(c => { return new FileInfo(c); }).Select(c =>
+											string files1 = JsonConvert.SerializeObject(Directory.GetFiles(folderNameOrPath).Select(c => { return new FileInfo(c); }).Select(c =>
 											{
 												return new ScorpioServerFile()
 												{
 													Name = c.Name,
 													ContentType = c.Extension.GetContentType(),
 													FileType = c.Extension,
-													Folder = folderName.Name,
+													Folder = folder.Name,
 													FullName = c.FullName
 												};
 											}));
@@ -397,7 +397,7 @@ namespace ScorpioMediaServer
 										else
 										{
 											var folder = Directory.GetDirectories(basePath).Select(c => { return new DirectoryInfo(c); })
-												 .Where(c => c.Name == str).First();
+												 .Where(c => c.Name == folderNameOrPath).First();
 
 											string files1 = JsonConvert.SerializeObject(folder
 												.GetFiles().Select(c =>
