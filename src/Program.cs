@@ -45,9 +45,9 @@ namespace ScorpioMediaServer
 
 		static void Main(string[] args)
 		{
-			System.Console.WriteLine("Scorpio Media Server @STREAMDEV version 3.0.1 http://player-site.example");
+			Console.WriteLine("Scorpio Media Server @STREAMDEV version 3.0.1 http://player-site.example");
 			TcpListener server = null;
-			IPAddress iPAddress = null;
+			IPAddress ipAddress = null;
 			int port = 3320;
 			try
 			{
@@ -64,7 +64,7 @@ namespace ScorpioMediaServer
 				{
 					try
 					{
-						iPAddress = IPAddress.Parse(args[0]);
+						ipAddress = IPAddress.Parse(args[0]);
 						port = int.Parse(args[1]);
 
 						if (args.Length == 3)
@@ -96,11 +96,11 @@ namespace ScorpioMediaServer
 
 					if (!string.IsNullOrEmpty(ip))
 					{
-						iPAddress = IPAddress.Parse(ip);
+						ipAddress = IPAddress.Parse(ip);
 					}
 					else
 					{
-						iPAddress = IPAddress.Parse(GetLocalIPAddress());
+						ipAddress = IPAddress.Parse(GetLocalIPAddress());
 					}
 
 					if (!string.IsNullOrEmpty(hostport))
@@ -117,11 +117,11 @@ namespace ScorpioMediaServer
 
 						if (!string.IsNullOrEmpty(_host))
 						{
-							iPAddress = IPAddress.Parse(_host);
+							ipAddress = IPAddress.Parse(_host);
 						}
 						else
 						{
-							iPAddress = IPAddress.Parse(GetLocalIPAddress());
+							ipAddress = IPAddress.Parse(GetLocalIPAddress());
 						}
 
 						Console.Write(string.Format("Please enter Port listen to (default: {0}) :", port));
@@ -161,12 +161,12 @@ namespace ScorpioMediaServer
 
 				}
 
-				server = new TcpListener(iPAddress, port);
+				server = new TcpListener(ipAddress, port);
 
 				// Start listening for client requests.
 				server.Start();
 
-				Console.WriteLine(string.Format("Start listening on port: {0}:{1} serving: {2}", iPAddress, port, basePath));
+				Console.WriteLine(string.Format("Start listening on port: {0}:{1} serving: {2}", ipAddress, port, basePath));
 
 				Console.WriteLine(Environment.NewLine);
 				Console.WriteLine("Local address:");
@@ -425,8 +425,6 @@ namespace ScorpioMediaServer
 							fs?.Dispose();
 							client.Close();
 						}
-
-						return;
 					});
 				}
 			}
